@@ -1,0 +1,14 @@
+namespace ProformaGenerator.Core.Import;
+
+public enum ImportRowStatus
+{
+    Valid,
+    Update,
+    Error,
+}
+
+public enum SpreadsheetImportKind
+{
+    Customers,
+    Products,
+}

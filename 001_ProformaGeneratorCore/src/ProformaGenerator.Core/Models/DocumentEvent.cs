@@ -1,0 +1,12 @@
+namespace ProformaGenerator.Core.Models;
+
+public enum DocumentEventType
+{
+    Created,
+    Edited,
+    Issued,
+    Duplicated,
+    Exported,
+    Cancelled,
+    Converted,
+}

@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace ProformaGenerator.App.Views;
+
+public partial class PlaceholderView : UserControl
+{
+    public PlaceholderView()
+    {
+        InitializeComponent();
+    }
+}
