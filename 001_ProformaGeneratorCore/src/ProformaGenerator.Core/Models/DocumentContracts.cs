@@ -9,13 +9,16 @@ public enum DocumentStatus
     Rejected,
     Expired,
     Archived,
-    Converted
+    Converted,
+    Cancelled
 }
 
 public enum DocumentType
 {
+    Proforma,
     Quotation,
-    ProformaInvoice
+    TaxInvoice,
+    ProformaInvoice = Proforma
 }
 
 public sealed record DocumentCustomerSnapshot(
@@ -70,7 +73,11 @@ public enum DocumentEventType
     Converted,
     ExportedPdf,
     ExportedExcel,
-    Printed
+    Printed,
+    Edited,
+    Issued,
+    Exported,
+    Cancelled
 }
 
 public sealed record DocumentEvent(

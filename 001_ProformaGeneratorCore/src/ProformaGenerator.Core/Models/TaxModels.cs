@@ -18,4 +18,7 @@ public enum TaxTreatment
     Taxable,
     Exempt,
     ZeroRated,
+    OutOfScope,
+    Standard = Taxable,
+    InclusiveOfRate = Taxable,
 }

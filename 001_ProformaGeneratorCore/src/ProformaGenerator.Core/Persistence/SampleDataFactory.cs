@@ -16,79 +16,76 @@ internal static class SampleDataFactory
     {
         var company = new CompanyProfile(
             Name: "Proforma Generator",
-            BillingAddress: new Address("24 Industrial Estate Road", "Phase 2", "Pune", "Maharashtra", "411001", "India"),
-            ShippingAddress: null,
-            Gstin: "27AAECP1234F1Z5",
-            Pan: "AAECP1234F",
-            Phone: "+91 98765 43210",
+            Address: new Address("24 Industrial Estate Road", "Phase 2", "Pune", "Maharashtra", "411001", "India"),
+            GstNumber: "27AAECP1234F1Z5",
+            PanNumber: "AAECP1234F",
+            PhoneNumber: "+91 98765 43210",
             Email: "accounts@proformatest.local",
             Website: "proformatest.local",
             BankName: "HDFC Bank",
-            AccountHolderName: "Proforma Generator Pvt Ltd",
+            AccountName: "Proforma Generator Pvt Ltd",
             AccountNumber: "000123456789",
-            Ifsc: "HDFC0001234",
+            IfscCode: "HDFC0001234",
             LogoPath: null,
             SignaturePath: null,
-            Terms: "1. This is a proforma invoice and not a tax invoice.\n2. Prices are valid until the date mentioned above unless otherwise stated.\n3. Payment terms are as mutually agreed between buyer and seller.\n4. Goods once sold will not be taken back unless agreed in writing.\n5. Subject to local jurisdiction.",
-            QrCodeString: null);
+            TermsAndConditions: "1. This is a proforma invoice and not a tax invoice.\n2. Prices are valid until the date mentioned above unless otherwise stated.\n3. Payment terms are as mutually agreed between buyer and seller.\n4. Goods once sold will not be taken back unless agreed in writing.\n5. Subject to local jurisdiction.",
+            QrCodePath: null);
 
         var acme = new Customer(
             AcmeCustomerId,
             "Acme Industrial Systems",
             new Address("98 Market Road", null, "Mumbai", "Maharashtra", "400001", "India"),
             null,
-            Gstin: "27AAECA9876F1Z9",
-            Pan: null,
-            Phone: "+91 90000 12345",
-            Email: "procurement@acme.local",
-            IsDeleted: false);
+            GstNumber: "27AAECA9876F1Z9",
+            PanNumber: null,
+            PhoneNumber: "+91 90000 12345",
+            Email: "procurement@acme.local");
 
         var atlas = new Customer(
             AtlasCustomerId,
             "Atlas Automation",
             new Address("410 Tech Park", "Building B", "Bengaluru", "Karnataka", "560001", "India"),
             new Address("77 Warehouse Lane", null, "Bengaluru", "Karnataka", "560048", "India"),
-            Gstin: "29AABCA1234L1Z7",
-            Pan: null,
-            Phone: "+91 98888 44556",
-            Email: "buying@atlas.local",
-            IsDeleted: false);
+            GstNumber: "29AABCA1234L1Z7",
+            PanNumber: null,
+            PhoneNumber: "+91 98888 44556",
+            Email: "buying@atlas.local");
 
         var sensor = new Product(
-            Code: "PRD-1001",
+            ItemCode: "PRD-1001",
             Name: "Industrial Sensor",
             Description: "Temperature monitoring sensor",
             HsnCode: "9032",
             Unit: "Nos",
-            UnitPrice: 12500m,
-            CgstRate: 9m,
-            SgstRate: 9m,
-            IgstRate: 18m,
-            CategoryId: "Hardware");
+            Rate: 12500m,
+            CgstPercent: 9m,
+            SgstPercent: 9m,
+            IgstPercent: 18m,
+            Category: "Hardware");
 
         var mount = new Product(
-            Code: "PRD-2004",
+            ItemCode: "PRD-2004",
             Name: "Mounting Kit",
             Description: "Wall mount accessory",
             HsnCode: "8302",
             Unit: "Nos",
-            UnitPrice: 900m,
-            CgstRate: 9m,
-            SgstRate: 9m,
-            IgstRate: 18m,
-            CategoryId: "Accessory");
+            Rate: 900m,
+            CgstPercent: 9m,
+            SgstPercent: 9m,
+            IgstPercent: 18m,
+            Category: "Accessory");
 
         var service = new Product(
-            Code: "PRD-3008",
+            ItemCode: "PRD-3008",
             Name: "Calibration Service",
             Description: "Annual support package",
             HsnCode: "9987",
             Unit: "Job",
-            UnitPrice: 4500m,
-            CgstRate: 9m,
-            SgstRate: 9m,
-            IgstRate: 18m,
-            CategoryId: "Service");
+            Rate: 4500m,
+            CgstPercent: 9m,
+            SgstPercent: 9m,
+            IgstPercent: 18m,
+            Category: "Service");
 
         var invoices = new[]
         {
@@ -103,7 +100,7 @@ internal static class SampleDataFactory
                     InvoiceLineItem.FromProduct(mount, quantity: 2)
                 },
                 350m,
-                notes: "Sample export invoice"),
+                Notes: "Sample export invoice"),
             new ProformaInvoice(
                 InvoiceNumberGenerator.Generate(new DateOnly(2026, 7, 8), 2, "PI"),
                 new DateOnly(2026, 7, 8),
@@ -115,7 +112,7 @@ internal static class SampleDataFactory
                 },
                 0m,
                 125m,
-                status: DocumentStatus.Issued),
+                Status: DocumentStatus.Issued),
             new ProformaInvoice(
                 InvoiceNumberGenerator.Generate(new DateOnly(2026, 7, 11), 3, "PI"),
                 new DateOnly(2026, 7, 11),
@@ -123,13 +120,13 @@ internal static class SampleDataFactory
                 acme,
                 new[]
                 {
-                    InvoiceLineItem.FromProduct(sensor, quantity: 1, discount: 500m),
+                    InvoiceLineItem.FromProduct(sensor, quantity: 1, discountAmount: 500m),
                     InvoiceLineItem.FromProduct(service, quantity: 1)
                 },
                 0m,
                 0m,
                 250m,
-                status: DocumentStatus.Accepted)
+                Status: DocumentStatus.Accepted)
         };
 
         var templateSeedTimestamp = new DateTimeOffset(2026, 7, 1, 10, 0, 0, TimeSpan.Zero);
@@ -144,9 +141,9 @@ internal static class SampleDataFactory
                     InvoiceLineItem.FromProduct(mount, quantity: 2)
                 },
                 "Industrial sensor + mounting kit",
-                charges: 200m,
-                createdAt: templateSeedTimestamp,
-                updatedAt: templateSeedTimestamp),
+                OtherCharges: 200m,
+                CreatedAtUtc: templateSeedTimestamp,
+                UpdatedAtUtc: templateSeedTimestamp),
             new DocumentTemplate(
                 Guid.Parse("88888888-8888-8888-8888-888888888888"),
                 "Annual Calibration AMC",
@@ -155,16 +152,16 @@ internal static class SampleDataFactory
                     InvoiceLineItem.FromProduct(service, quantity: 1)
                 },
                 "Yearly calibration service package",
-                createdAt: templateSeedTimestamp,
-                updatedAt: templateSeedTimestamp)
+                CreatedAtUtc: templateSeedTimestamp,
+                UpdatedAtUtc: templateSeedTimestamp)
         };
 
         return new DashboardSnapshot(
-            company: company,
-            customers: new[] { acme, atlas },
-            products: new[] { sensor, mount, service },
-            invoices: invoices,
-            templates: templates);
+            Company: company,
+            Customers: new[] { acme, atlas },
+            Products: new[] { sensor, mount, service },
+            Invoices: invoices,
+            DocumentTemplates: templates);
     }
 
     public static Guid GetCompanyAddressId() => CompanyAddressId;

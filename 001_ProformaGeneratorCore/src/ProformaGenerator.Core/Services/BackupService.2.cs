@@ -100,7 +100,7 @@ public sealed class BackupService : IBackupService
     {
         var validation = await ValidateBackupAsync(backupPath, cancellationToken).ConfigureAwait(false);
         if (!validation.IsValid)
-            return new RestoreBackupResult(false, validation.Message, null, DatabaseReplaced: false);
+            return new RestoreBackupResult(false, validation.Message, null, RequiresRestart: false);
 
         var preferences = GetPreferences().Normalize();
         Directory.CreateDirectory(preferences.FolderPath);
@@ -121,11 +121,11 @@ public sealed class BackupService : IBackupService
                 true,
                 "Backup restored successfully. The application will restart.",
                 safetyPath,
-                DatabaseReplaced: true);
+                RequiresRestart: true);
         }
         catch (Exception ex)
         {
-            return new RestoreBackupResult(false, "Restore failed: " + ex.Message, safetyPath, DatabaseReplaced: false);
+            return new RestoreBackupResult(false, "Restore failed: " + ex.Message, safetyPath, RequiresRestart: false);
         }
     }
 

@@ -27,7 +27,7 @@ public sealed class DocumentLifecycleService : IDocumentLifecycleService
                 DocumentEventType.Duplicated,
                 "Duplicated from " + sourceDocumentNumber.Trim(),
                 toStatus: DocumentStatus.Draft,
-                referenceDocumentNumber: sourceDocumentNumber),
+                relatedDocumentNumber: sourceDocumentNumber),
             cancellationToken);
 
     public Task RecordExportedAsync(string documentNumber, string? details = null, CancellationToken cancellationToken = default) =>
@@ -47,6 +47,6 @@ public sealed class DocumentLifecycleService : IDocumentLifecycleService
                 sourceDocumentNumber,
                 DocumentEventType.Converted,
                 $"Converted to {targetDocumentType} {targetDocumentNumber.Trim()}",
-                referenceDocumentNumber: targetDocumentNumber),
+                relatedDocumentNumber: targetDocumentNumber),
             cancellationToken);
 }

@@ -90,4 +90,24 @@ public sealed class ProformaAppServices
             new DocumentTemplateService(repository),
             lifecycle);
     }
+
+    /// <summary>
+    /// Runs the automatic backup for the default app data when the user's backup schedule says it is due.
+    /// </summary>
+    public static async Task<AutomaticDailyBackupResult> TryAutomaticDailyBackupAsync()
+    {
+        try
+        {
+            var appData = ProformaAppDataPaths.ForLocalAppData();
+            var backup = new BackupService(appData.DatabasePath, JsonBackupPreferencesStore.ForAppDataRoot(appData.Root));
+            var result = await backup.RunAutomaticBackupIfDueAsync().ConfigureAwait(false);
+            return new AutomaticDailyBackupResult(result.Ran, result.BackupPath, null);
+        }
+        catch (Exception exception)
+        {
+            return new AutomaticDailyBackupResult(false, null, exception.Message);
+        }
+    }
 }
+
+public sealed record AutomaticDailyBackupResult(bool Success, string? BackupPath, string? Error);

@@ -1,0 +1,136 @@
+using System.Globalization;
+
+namespace ProformaGenerator.Core.Documents.Composition;
+
+/// <summary>
+/// Formats amounts, dates and the grand total in words for the printed documents.
+/// </summary>
+public static class AmountInWords
+{
+    private static readonly string[] Ones =
+    [
+        "Zero", "One", "Two", "Three", "Four", "Five", "Six", "Seven", "Eight", "Nine", "Ten",
+        "Eleven", "Twelve", "Thirteen", "Fourteen", "Fifteen", "Sixteen", "Seventeen", "Eighteen", "Nineteen",
+    ];
+
+    private static readonly string[] Tens =
+        ["", "", "Twenty", "Thirty", "Forty", "Fifty", "Sixty", "Seventy", "Eighty", "Ninety"];
+
+    public static string ToWords(decimal amount, string currencyCode)
+    {
+        var rounded = Math.Round(Math.Abs(amount), 2, MidpointRounding.AwayFromZero);
+        var whole = (long)decimal.Truncate(rounded);
+        var fraction = (int)((rounded - whole) * 100);
+        var code = NormalizeCurrency(currencyCode);
+        var indian = code == "INR";
+        var words = indian
+            ? "Indian Rupees " + Indian(whole)
+            : code + " " + International(whole);
+        if (fraction > 0)
+        {
+            words += " and " + (indian ? Indian(fraction) + " Paise" : International(fraction) + " Cents");
+        }
+
+        return words + " Only";
+    }
+
+    public static string FormatDate(DateOnly date)
+        => date.ToString("dd MMM yyyy", CultureInfo.InvariantCulture);
+
+    public static string FormatAmount(decimal amount, string currencyCode)
+    {
+        var code = NormalizeCurrency(currencyCode);
+        var text = Math.Abs(amount).ToString("0.00", CultureInfo.InvariantCulture);
+        var sign = amount < 0 ? "-" : string.Empty;
+        if (code != "INR")
+        {
+            return $"{code} {sign}{Math.Abs(amount).ToString("N2", CultureInfo.InvariantCulture)}";
+        }
+
+        var whole = text[..^3];
+        var grouped = whole.Length <= 3 ? whole : whole[^3..];
+        for (var end = whole.Length - 3; end > 0; end -= 2)
+        {
+            grouped = whole[Math.Max(0, end - 2)..end] + "," + grouped;
+        }
+
+        return $"₹{sign}{grouped}{text[^3..]}";
+    }
+
+    private static string NormalizeCurrency(string? currencyCode)
+        => string.IsNullOrWhiteSpace(currencyCode) ? "INR" : currencyCode.Trim().ToUpperInvariant();
+
+    private static string Indian(long number)
+    {
+        if (number == 0)
+        {
+            return Ones[0];
+        }
+
+        var parts = new List<string>();
+        foreach (var (size, name) in new[] { (10000000L, "Crore"), (100000L, "Lakh"), (1000L, "Thousand") })
+        {
+            if (number >= size)
+            {
+                parts.Add(Indian(number / size) + " " + name);
+                number %= size;
+            }
+        }
+
+        if (number > 0)
+        {
+            parts.Add(BelowThousand((int)number, parts.Count > 0));
+        }
+
+        return string.Join(" ", parts);
+    }
+
+    private static string International(long number)
+    {
+        if (number == 0)
+        {
+            return Ones[0];
+        }
+
+        var parts = new List<string>();
+        foreach (var (size, name) in new[] { (1000000000L, "Billion"), (1000000L, "Million"), (1000L, "Thousand") })
+        {
+            if (number >= size)
+            {
+                parts.Add(International(number / size) + " " + name);
+                number %= size;
+            }
+        }
+
+        if (number > 0)
+        {
+            parts.Add(BelowThousand((int)number, parts.Count > 0));
+        }
+
+        return string.Join(" ", parts);
+    }
+
+    private static string BelowThousand(int number, bool afterLargerUnit)
+    {
+        var words = new List<string>();
+        if (number >= 100)
+        {
+            words.Add(Ones[number / 100] + " Hundred");
+            number %= 100;
+        }
+
+        if (number > 0)
+        {
+            if (words.Count > 0 || afterLargerUnit)
+            {
+                words.Add("and");
+            }
+
+            words.Add(number < 20
+                ? Ones[number]
+                : Tens[number / 10] + (number % 10 > 0 ? "-" + Ones[number % 10] : string.Empty));
+        }
+
+        return string.Join(" ", words);
+    }
+}
