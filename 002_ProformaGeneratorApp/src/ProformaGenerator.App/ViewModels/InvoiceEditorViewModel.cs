@@ -1051,10 +1051,10 @@ public sealed class InvoiceEditorViewModel : ViewModelBase
                 description: "New line item",
                 quantity: 1m,
                 unit: "Nos",
-                unitPrice: 0m,
+                rate: 0m,
                 discountAmount: 0m,
-                exchangeRate: 0m,
-                products: _products);
+                gstPercent: 0m,
+                catalog: _products);
         }
 
         return InvoiceLineItemEditorViewModel.FromProduct(product, _products);
@@ -1824,15 +1824,15 @@ private async Task SaveQuickProductAsync()
     var halfRate = decimal.Round(gstRate / 2m, 2);
 
     var product = new Product(
-        itemCode: code,
-        name: QuickProductName.Trim(),
-        description: QuickProductName.Trim(),
-        hsnCode: QuickProductHsn.Trim(),
-        unit: QuickProductUnit.Trim(),
-        defaultRate: rate,
-        cgstRate: halfRate,
-        sgstRate: halfRate,
-        igstRate: gstRate);
+        ItemCode: code,
+        Name: QuickProductName.Trim(),
+        Description: QuickProductName.Trim(),
+        HsnCode: QuickProductHsn.Trim(),
+        Unit: QuickProductUnit.Trim(),
+        Rate: rate,
+        CgstPercent: halfRate,
+        SgstPercent: halfRate,
+        IgstPercent: gstRate);
 
     IsBusy = true;
     try
@@ -1864,22 +1864,22 @@ private async Task SaveQuickCustomerAsync()
     }
 
     var billingAddress = new Address(
-        line1: QuickCustomerLine1.Trim(),
-        line2: null,
-        city: QuickCustomerCity.Trim(),
-        state: QuickCustomerState.Trim(),
-        postalCode: QuickCustomerPostal.Trim(),
-        country: "India");
+        Line1: QuickCustomerLine1.Trim(),
+        Line2: null,
+        City: QuickCustomerCity.Trim(),
+        State: QuickCustomerState.Trim(),
+        PostalCode: QuickCustomerPostal.Trim(),
+        Country: "India");
 
     var customer = new Customer(
-        id: Guid.NewGuid(),
-        name: QuickCustomerName.Trim(),
-        billingAddress: billingAddress,
-        shippingAddress: null,
-        gstin: string.IsNullOrWhiteSpace(QuickCustomerGst) ? null : QuickCustomerGst.Trim(),
-        pan: null,
-        phone: string.IsNullOrWhiteSpace(QuickCustomerPhone) ? null : QuickCustomerPhone.Trim(),
-        email: string.IsNullOrWhiteSpace(QuickCustomerEmail) ? null : QuickCustomerEmail.Trim());
+        Id: Guid.NewGuid(),
+        Name: QuickCustomerName.Trim(),
+        BillingAddress: billingAddress,
+        ShippingAddress: null,
+        GstNumber: string.IsNullOrWhiteSpace(QuickCustomerGst) ? null : QuickCustomerGst.Trim(),
+        PanNumber: null,
+        PhoneNumber: string.IsNullOrWhiteSpace(QuickCustomerPhone) ? null : QuickCustomerPhone.Trim(),
+        Email: string.IsNullOrWhiteSpace(QuickCustomerEmail) ? null : QuickCustomerEmail.Trim());
 
     IsBusy = true;
     try

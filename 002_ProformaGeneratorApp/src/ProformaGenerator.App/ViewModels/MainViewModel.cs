@@ -22,6 +22,7 @@ public sealed class MainViewModel : ViewModelBase
     private object _currentViewModel = new object();
     private string _currentSectionTitle = string.Empty;
     private string _keyboardStatus = "Ctrl+K quick search · Ctrl+N new · Ctrl+S save";
+    private bool _isSplashVisible = true;
 
     public MainViewModel(ProformaAppServices services, DashboardSnapshot snapshot)
     {
@@ -39,7 +40,8 @@ public sealed class MainViewModel : ViewModelBase
             services.DocumentLifecycle,
             services.AppData,
             snapshot,
-            refreshWorkspaceAsync: RefreshDashboardAsync);
+            invoice: null,
+            refreshDashboard: RefreshDashboardAsync);
         _customerManagementViewModel = new CustomerManagementViewModel(services.Customers, services.Workspace, snapshot, RefreshWorkspaceAsync);
         _productManagementViewModel = new ProductManagementViewModel(services.Products, services.Workspace, services.AppData, snapshot, RefreshWorkspaceAsync);
         _settingsViewModel = new SettingsViewModel(services.Company, services.Workspace, services.Backup, services.AppData, snapshot, RefreshWorkspaceAsync);
@@ -190,6 +192,26 @@ public sealed class MainViewModel : ViewModelBase
         get => _keyboardStatus;
         private set => SetProperty(ref _keyboardStatus, value);
     }
+
+    public bool IsSplashVisible
+    {
+        get => _isSplashVisible;
+        private set => SetProperty(ref _isSplashVisible, value);
+    }
+
+    public async Task DismissSplashAsync()
+    {
+        await Task.Delay(600).ConfigureAwait(true);
+        IsSplashVisible = false;
+    }
+
+    public Task UpdateLastBackupDateAsync(DateTime value)
+    {
+        _settingsViewModel.UpdateLastBackupDate(value);
+        return Task.CompletedTask;
+    }
+
+    public void ReportStatus(string message) => KeyboardStatus = message;
 
     public bool TryHandleEnter()
     {
@@ -638,7 +660,7 @@ public sealed class MainViewModel : ViewModelBase
         _dashboardViewModel = CreateDashboardViewModel(snapshot);
         _sectionViews["dashboard"] = _dashboardViewModel;
         _invoiceEditorViewModel.UpdateSnapshot(snapshot);
-        _customerManagementViewModel.LoadSnapshot(snapshot, preferredSelectedId: _customerManagementViewModel.SelectedCustomer?.Id, clearMessage: false);
+        _customerManagementViewModel.LoadSnapshot(snapshot, _customerManagementViewModel.SelectedCustomer?.Id);
         _productManagementViewModel.LoadSnapshot(snapshot, preferredSelectedItemCode: _productManagementViewModel.SelectedProduct?.ItemCode, clearMessage: false);
         _settingsViewModel.LoadCompany(snapshot.Company);
         if (IsQuickSearchOpen)
