@@ -1,5 +1,4 @@
 // Stand-in for QuestPDF: the layout nodes; each measures itself, then draws what fits on the page and keeps its place.
-using System.Text.RegularExpressions;
 using PdfSharpCore.Drawing;
 using QuestPDF.Infrastructure;
 

@@ -8,11 +8,11 @@ namespace ProformaGenerator.Core.Tests;
 public class CoreRulesTests
 {
     private static readonly CompanyProfile Company =
-        new("Seller", new Address("1 Road", null, "Pune", "Maharashtra", "411001", "India"));
+        new("Seller", new Address("1 Road", "", "Pune", "Maharashtra", "411001", "India"));
 
     private static ProformaInvoice Invoice(string state, bool exempt = false, TaxPricingMode mode = TaxPricingMode.Exclusive)
     {
-        var customer = new Customer(Guid.NewGuid(), "Buyer", new Address("2 Road", null, "City", state, "100001", "India"), IsTaxExempt: exempt);
+        var customer = new Customer(Guid.NewGuid(), "Buyer", new Address("2 Road", "", "City", state, "100001", "India"), IsTaxExempt: exempt);
         var sensor = new Product("P1", "Sensor", "Sensor", "9032", "Nos", 1000m, 9m, 9m, 18m);
         var service = new Product("P2", "Service", "Service", "9987", "Job", 500m, 6m, 6m, 12m);
         return new ProformaInvoice(

@@ -77,8 +77,8 @@ public sealed class PdfExportTests : IDisposable
 
     private static ProformaPrintRequest Request(int lines, string? photoPath = null)
     {
-        var company = new CompanyProfile("Shree Ganesh Supplies", new Address("Plot 14, MIDC", null, "Pune", "Maharashtra", "411026", "India"));
-        var customer = new Customer(Guid.NewGuid(), "Kaveri Engineering Works", new Address("22 Estate", null, "Bengaluru", "Karnataka", "560058", "India"));
+        var company = new CompanyProfile("Shree Ganesh Supplies", new Address("Plot 14, MIDC", "", "Pune", "Maharashtra", "411026", "India"));
+        var customer = new Customer(Guid.NewGuid(), "Kaveri Engineering Works", new Address("22 Estate", "", "Bengaluru", "Karnataka", "560058", "India"));
         var products = Enumerable.Range(1, lines)
             .Select(index => new Product($"PRD-{index:000}", "Bearing", $"Ball bearing 62{index:00}", "8482", "Nos", 125.5m * index, 9m, 9m, 18m, PhotoPath: photoPath))
             .ToList();

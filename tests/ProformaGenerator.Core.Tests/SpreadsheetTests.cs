@@ -19,7 +19,7 @@ public sealed class SpreadsheetTests : IDisposable
             New Buyer,"2 ""B"" Road",Pune,Maharashtra,411001,
             No City,3 Road,,Goa,403001,
             """);
-        var existing = new Customer(Guid.NewGuid(), "Old name", new Address("x", null, "y", "z", "1", "India"), GstNumber: "27aaa");
+        var existing = new Customer(Guid.NewGuid(), "Old name", new Address("x", "", "y", "z", "1", "India"), GstNumber: "27aaa");
 
         var preview = CustomerSpreadsheet.Preview(path, [existing]);
 

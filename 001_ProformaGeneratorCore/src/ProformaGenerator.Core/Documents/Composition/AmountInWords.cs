@@ -16,6 +16,12 @@ public static class AmountInWords
     private static readonly string[] Tens =
         ["", "", "Twenty", "Thirty", "Forty", "Fifty", "Sixty", "Seventy", "Eighty", "Ninety"];
 
+    private static readonly (long Size, string Name)[] IndianScale =
+        [(10000000L, "Crore"), (100000L, "Lakh"), (1000L, "Thousand")];
+
+    private static readonly (long Size, string Name)[] InternationalScale =
+        [(1000000000L, "Billion"), (1000000L, "Million"), (1000L, "Thousand")];
+
     public static string ToWords(decimal amount, string currencyCode)
     {
         var rounded = Math.Round(Math.Abs(amount), 2, MidpointRounding.AwayFromZero);
@@ -24,11 +30,11 @@ public static class AmountInWords
         var code = NormalizeCurrency(currencyCode);
         var indian = code == "INR";
         var words = indian
-            ? "Indian Rupees " + Indian(whole)
-            : code + " " + International(whole);
+            ? "Indian Rupees " + Words(whole, IndianScale)
+            : code + " " + Words(whole, InternationalScale);
         if (fraction > 0)
         {
-            words += " and " + (indian ? Indian(fraction) + " Paise" : International(fraction) + " Cents");
+            words += " and " + (indian ? Words(fraction, IndianScale) + " Paise" : Words(fraction, InternationalScale) + " Cents");
         }
 
         return words + " Only";
@@ -60,7 +66,7 @@ public static class AmountInWords
     private static string NormalizeCurrency(string? currencyCode)
         => string.IsNullOrWhiteSpace(currencyCode) ? "INR" : currencyCode.Trim().ToUpperInvariant();
 
-    private static string Indian(long number)
+    private static string Words(long number, (long Size, string Name)[] scale)
     {
         if (number == 0)
         {
@@ -68,36 +74,11 @@ public static class AmountInWords
         }
 
         var parts = new List<string>();
-        foreach (var (size, name) in new[] { (10000000L, "Crore"), (100000L, "Lakh"), (1000L, "Thousand") })
+        foreach (var (size, name) in scale)
         {
             if (number >= size)
             {
-                parts.Add(Indian(number / size) + " " + name);
-                number %= size;
-            }
-        }
-
-        if (number > 0)
-        {
-            parts.Add(BelowThousand((int)number, parts.Count > 0));
-        }
-
-        return string.Join(" ", parts);
-    }
-
-    private static string International(long number)
-    {
-        if (number == 0)
-        {
-            return Ones[0];
-        }
-
-        var parts = new List<string>();
-        foreach (var (size, name) in new[] { (1000000000L, "Billion"), (1000000L, "Million"), (1000L, "Thousand") })
-        {
-            if (number >= size)
-            {
-                parts.Add(International(number / size) + " " + name);
+                parts.Add(Words(number / size, scale) + " " + name);
                 number %= size;
             }
         }
