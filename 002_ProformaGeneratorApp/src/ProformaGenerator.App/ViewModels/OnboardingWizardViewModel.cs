@@ -5,28 +5,10 @@ using ProformaGenerator.Core.Services;
 
 namespace ProformaGenerator.App.ViewModels;
 
-public sealed class OnboardingWizardViewModel : ViewModelBase
+public sealed class OnboardingWizardViewModel : CompanyFormViewModel
 {
     private readonly ICompanyService _companyService;
     private readonly ProformaAppDataPaths _appData;
-    private readonly CompanyProfile? _existingCompany;
-    private string _companyName = string.Empty;
-    private string _addressLine1 = string.Empty;
-    private string _addressLine2 = string.Empty;
-    private string _city = string.Empty;
-    private string _state = string.Empty;
-    private string _postalCode = string.Empty;
-    private string _country = "India";
-    private string _gstNumber = string.Empty;
-    private string _panNumber = string.Empty;
-    private string _phoneNumber = string.Empty;
-    private string _email = string.Empty;
-    private string _bankName = string.Empty;
-    private string _accountName = string.Empty;
-    private string _accountNumber = string.Empty;
-    private string _ifscCode = string.Empty;
-    private string _logoPath = string.Empty;
-    private string _statusMessage = "Enter your company details to finish setup.";
     private bool _isSaving;
 
     public OnboardingWizardViewModel(
@@ -36,138 +18,25 @@ public sealed class OnboardingWizardViewModel : ViewModelBase
     {
         _companyService = companyService ?? throw new ArgumentNullException(nameof(companyService));
         _appData = appData ?? throw new ArgumentNullException(nameof(appData));
-        _existingCompany = existingCompany;
 
         BrowseLogoCommand = new RelayCommand(BrowseLogo);
         FinishCommand = new AsyncRelayCommand(() => FinishAsync(false));
         FinishAndCreateProformaCommand = new AsyncRelayCommand(() => FinishAsync(true));
 
+        StatusMessage = "Enter your company details to finish setup.";
         if (existingCompany is not null)
         {
-            CompanyName = existingCompany.Name;
-            AddressLine1 = existingCompany.Address.Line1;
-            AddressLine2 = existingCompany.Address.Line2 ?? string.Empty;
-            City = existingCompany.Address.City;
-            State = existingCompany.Address.State;
-            PostalCode = existingCompany.Address.PostalCode;
-            Country = existingCompany.Address.Country;
-            GstNumber = existingCompany.GstNumber ?? string.Empty;
-            PanNumber = existingCompany.PanNumber ?? string.Empty;
-            PhoneNumber = existingCompany.PhoneNumber ?? string.Empty;
-            Email = existingCompany.Email ?? string.Empty;
-            BankName = existingCompany.BankName ?? string.Empty;
-            AccountName = existingCompany.AccountName ?? string.Empty;
-            AccountNumber = existingCompany.AccountNumber ?? string.Empty;
-            IfscCode = existingCompany.IfscCode ?? string.Empty;
-            LogoPath = existingCompany.LogoPath ?? string.Empty;
+            LoadCompany(existingCompany);
+        }
+        else
+        {
+            TermsAndConditions = CompanyTermsDefaults.Text;
         }
     }
 
     public event Action<bool>? RequestClose;
 
     public bool CreateFirstProformaRequested { get; private set; }
-
-    public string CompanyName
-    {
-        get => _companyName;
-        set => SetProperty(ref _companyName, value);
-    }
-
-    public string AddressLine1
-    {
-        get => _addressLine1;
-        set => SetProperty(ref _addressLine1, value);
-    }
-
-    public string AddressLine2
-    {
-        get => _addressLine2;
-        set => SetProperty(ref _addressLine2, value);
-    }
-
-    public string City
-    {
-        get => _city;
-        set => SetProperty(ref _city, value);
-    }
-
-    public string State
-    {
-        get => _state;
-        set => SetProperty(ref _state, value);
-    }
-
-    public string PostalCode
-    {
-        get => _postalCode;
-        set => SetProperty(ref _postalCode, value);
-    }
-
-    public string Country
-    {
-        get => _country;
-        set => SetProperty(ref _country, value);
-    }
-
-    public string GstNumber
-    {
-        get => _gstNumber;
-        set => SetProperty(ref _gstNumber, value);
-    }
-
-    public string PanNumber
-    {
-        get => _panNumber;
-        set => SetProperty(ref _panNumber, value);
-    }
-
-    public string PhoneNumber
-    {
-        get => _phoneNumber;
-        set => SetProperty(ref _phoneNumber, value);
-    }
-
-    public string Email
-    {
-        get => _email;
-        set => SetProperty(ref _email, value);
-    }
-
-    public string BankName
-    {
-        get => _bankName;
-        set => SetProperty(ref _bankName, value);
-    }
-
-    public string AccountName
-    {
-        get => _accountName;
-        set => SetProperty(ref _accountName, value);
-    }
-
-    public string AccountNumber
-    {
-        get => _accountNumber;
-        set => SetProperty(ref _accountNumber, value);
-    }
-
-    public string IfscCode
-    {
-        get => _ifscCode;
-        set => SetProperty(ref _ifscCode, value);
-    }
-
-    public string LogoPath
-    {
-        get => _logoPath;
-        private set => SetProperty(ref _logoPath, value);
-    }
-
-    public string StatusMessage
-    {
-        get => _statusMessage;
-        private set => SetProperty(ref _statusMessage, value);
-    }
 
     public RelayCommand BrowseLogoCommand { get; }
     public AsyncRelayCommand FinishCommand { get; }
@@ -204,13 +73,8 @@ public sealed class OnboardingWizardViewModel : ViewModelBase
             return;
         }
 
-        if (string.IsNullOrWhiteSpace(CompanyName) ||
-            string.IsNullOrWhiteSpace(AddressLine1) ||
-            string.IsNullOrWhiteSpace(City) ||
-            string.IsNullOrWhiteSpace(State) ||
-            string.IsNullOrWhiteSpace(PostalCode))
+        if (!HasRequiredFields())
         {
-            StatusMessage = "Company name, address line 1, city, state and postal code are required.";
             return;
         }
 
@@ -230,36 +94,5 @@ public sealed class OnboardingWizardViewModel : ViewModelBase
         {
             _isSaving = false;
         }
-    }
-
-    private CompanyProfile BuildCompany()
-    {
-        var address = new Address(
-            AddressLine1.Trim(),
-            AddressLine2.Trim(),
-            City.Trim(),
-            State.Trim(),
-            PostalCode.Trim(),
-            string.IsNullOrWhiteSpace(Country) ? "India" : Country.Trim());
-        var company = _existingCompany ?? new CompanyProfile(CompanyName, address, TermsAndConditions: CompanyTermsDefaults.Text);
-        return company with
-        {
-            Name = CompanyName.Trim(),
-            Address = address,
-            LogoPath = OrNull(LogoPath),
-            GstNumber = OrNull(GstNumber),
-            PanNumber = OrNull(PanNumber),
-            PhoneNumber = OrNull(PhoneNumber),
-            Email = OrNull(Email),
-            BankName = OrNull(BankName),
-            AccountName = OrNull(AccountName),
-            AccountNumber = OrNull(AccountNumber),
-            IfscCode = OrNull(IfscCode),
-        };
-    }
-
-    private static string? OrNull(string value)
-    {
-        return string.IsNullOrWhiteSpace(value) ? null : value.Trim();
     }
 }

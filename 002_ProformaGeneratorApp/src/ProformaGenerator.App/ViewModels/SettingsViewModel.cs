@@ -6,7 +6,7 @@ using ProformaGenerator.Core.Services;
 
 namespace ProformaGenerator.App.ViewModels;
 
-public sealed class SettingsViewModel : ViewModelBase
+public sealed class SettingsViewModel : CompanyFormViewModel
 {
     private const string ImageFilter = "Images (*.png;*.jpg;*.jpeg;*.bmp)|*.png;*.jpg;*.jpeg;*.bmp";
 
@@ -15,32 +15,10 @@ public sealed class SettingsViewModel : ViewModelBase
     private readonly IBackupService _backupService;
     private readonly ProformaAppDataPaths _appData;
     private readonly Func<DashboardSnapshot, Task> _refreshWorkspace;
-    private string _companyName = string.Empty;
-    private string _addressLine1 = string.Empty;
-    private string _addressLine2 = string.Empty;
-    private string _city = string.Empty;
-    private string _state = string.Empty;
-    private string _postalCode = string.Empty;
-    private string _country = "India";
-    private string _gstNumber = string.Empty;
-    private string _panNumber = string.Empty;
-    private string _phoneNumber = string.Empty;
-    private string _email = string.Empty;
-    private string _website = string.Empty;
-    private string _bankName = string.Empty;
-    private string _accountName = string.Empty;
-    private string _accountNumber = string.Empty;
-    private string _ifscCode = string.Empty;
-    private string _termsAndConditions = string.Empty;
-    private string? _logoPath;
-    private string? _qrCodePath;
-    private string? _signaturePath;
-    private string? _termsDocumentPath;
     private string _backupFolder = string.Empty;
     private BackupSchedule _backupSchedule;
     private int _keepLast;
     private string _lastAutomaticBackupText = "Never";
-    private string _statusMessage = "Ready.";
     private bool _isBusy;
 
     public SettingsViewModel(
@@ -67,6 +45,7 @@ public sealed class SettingsViewModel : ViewModelBase
         BackupNowCommand = new AsyncRelayCommand(BackupNowAsync, () => !IsBusy);
         RestoreCommand = new AsyncRelayCommand(RestoreAsync, () => !IsBusy);
 
+        StatusMessage = "Ready.";
         LoadCompany(snapshot.Company);
         var preferences = _backupService.GetPreferences();
         BackupFolder = preferences.FolderPath;
@@ -82,37 +61,10 @@ public sealed class SettingsViewModel : ViewModelBase
     public string HeaderSubtitle => "Company profile, bank details and backup.";
     public BackupSchedule[] ScheduleOptions { get; } = Enum.GetValues<BackupSchedule>();
 
-    public string CompanyName { get => _companyName; set => SetProperty(ref _companyName, value); }
-    public string AddressLine1 { get => _addressLine1; set => SetProperty(ref _addressLine1, value); }
-    public string AddressLine2 { get => _addressLine2; set => SetProperty(ref _addressLine2, value); }
-    public string City { get => _city; set => SetProperty(ref _city, value); }
-    public string State { get => _state; set => SetProperty(ref _state, value); }
-    public string PostalCode { get => _postalCode; set => SetProperty(ref _postalCode, value); }
-    public string Country { get => _country; set => SetProperty(ref _country, value); }
-    public string GstNumber { get => _gstNumber; set => SetProperty(ref _gstNumber, value); }
-    public string PanNumber { get => _panNumber; set => SetProperty(ref _panNumber, value); }
-    public string PhoneNumber { get => _phoneNumber; set => SetProperty(ref _phoneNumber, value); }
-    public string Email { get => _email; set => SetProperty(ref _email, value); }
-    public string Website { get => _website; set => SetProperty(ref _website, value); }
-    public string BankName { get => _bankName; set => SetProperty(ref _bankName, value); }
-    public string AccountName { get => _accountName; set => SetProperty(ref _accountName, value); }
-    public string AccountNumber { get => _accountNumber; set => SetProperty(ref _accountNumber, value); }
-    public string IfscCode { get => _ifscCode; set => SetProperty(ref _ifscCode, value); }
-    public string TermsAndConditions { get => _termsAndConditions; set => SetProperty(ref _termsAndConditions, value); }
-    public string? LogoPath { get => _logoPath; private set => SetProperty(ref _logoPath, value); }
-    public string? QrCodePath { get => _qrCodePath; private set => SetProperty(ref _qrCodePath, value); }
-    public string? SignaturePath { get => _signaturePath; private set => SetProperty(ref _signaturePath, value); }
-    public string? TermsDocumentPath { get => _termsDocumentPath; private set => SetProperty(ref _termsDocumentPath, value); }
     public string BackupFolder { get => _backupFolder; set => SetProperty(ref _backupFolder, value); }
     public BackupSchedule BackupSchedule { get => _backupSchedule; set => SetProperty(ref _backupSchedule, value); }
     public int KeepLast { get => _keepLast; set => SetProperty(ref _keepLast, value); }
     public string LastAutomaticBackupText { get => _lastAutomaticBackupText; private set => SetProperty(ref _lastAutomaticBackupText, value); }
-
-    public string StatusMessage
-    {
-        get => _statusMessage;
-        private set => SetProperty(ref _statusMessage, value);
-    }
 
     public AsyncRelayCommand SaveCommand { get; }
     public RelayCommand ChooseLogoCommand { get; }
@@ -139,32 +91,6 @@ public sealed class SettingsViewModel : ViewModelBase
         }
     }
 
-    public void LoadCompany(CompanyProfile company)
-    {
-        ArgumentNullException.ThrowIfNull(company);
-        CompanyName = company.Name;
-        AddressLine1 = company.Address.Line1;
-        AddressLine2 = company.Address.Line2 ?? string.Empty;
-        City = company.Address.City;
-        State = company.Address.State;
-        PostalCode = company.Address.PostalCode;
-        Country = company.Address.Country;
-        GstNumber = company.GstNumber ?? string.Empty;
-        PanNumber = company.PanNumber ?? string.Empty;
-        PhoneNumber = company.PhoneNumber ?? string.Empty;
-        Email = company.Email ?? string.Empty;
-        Website = company.Website ?? string.Empty;
-        BankName = company.BankName ?? string.Empty;
-        AccountName = company.AccountName ?? string.Empty;
-        AccountNumber = company.AccountNumber ?? string.Empty;
-        IfscCode = company.IfscCode ?? string.Empty;
-        TermsAndConditions = company.TermsAndConditions ?? string.Empty;
-        LogoPath = company.LogoPath;
-        QrCodePath = company.QrCodePath;
-        SignaturePath = company.SignaturePath;
-        TermsDocumentPath = company.TermsDocumentPath;
-    }
-
     public void UpdateLastBackupDate(DateTime value)
     {
         LastAutomaticBackupText = value.ToString("dd MMM yyyy HH:mm");
@@ -172,13 +98,8 @@ public sealed class SettingsViewModel : ViewModelBase
 
     private async Task SaveCompanyAsync()
     {
-        if (string.IsNullOrWhiteSpace(CompanyName) ||
-            string.IsNullOrWhiteSpace(AddressLine1) ||
-            string.IsNullOrWhiteSpace(City) ||
-            string.IsNullOrWhiteSpace(State) ||
-            string.IsNullOrWhiteSpace(PostalCode))
+        if (!HasRequiredFields())
         {
-            StatusMessage = "Company name, address line 1, city, state and postal code are required.";
             return;
         }
 
@@ -296,33 +217,4 @@ public sealed class SettingsViewModel : ViewModelBase
             IsBusy = false;
         }
     }
-
-    private CompanyProfile BuildCompany()
-    {
-        return new CompanyProfile(
-            CompanyName.Trim(),
-            new Address(
-                AddressLine1.Trim(),
-                AddressLine2.Trim(),
-                City.Trim(),
-                State.Trim(),
-                PostalCode.Trim(),
-                string.IsNullOrWhiteSpace(Country) ? "India" : Country.Trim()),
-            LogoPath,
-            NullIfBlank(GstNumber),
-            NullIfBlank(PanNumber),
-            NullIfBlank(PhoneNumber),
-            NullIfBlank(Email),
-            NullIfBlank(Website),
-            NullIfBlank(BankName),
-            NullIfBlank(AccountName),
-            NullIfBlank(AccountNumber),
-            NullIfBlank(IfscCode),
-            QrCodePath,
-            SignaturePath,
-            NullIfBlank(TermsAndConditions),
-            TermsDocumentPath);
-    }
-
-    private static string? NullIfBlank(string value) => string.IsNullOrWhiteSpace(value) ? null : value.Trim();
 }
