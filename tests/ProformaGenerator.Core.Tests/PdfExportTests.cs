@@ -1,5 +1,4 @@
 using ProformaGenerator.Core.Documents;
-using ProformaGenerator.Core.Documents.Composition;
 using ProformaGenerator.Core.Models;
 using ProformaGenerator.Core.Services;
 using UglyToad.PdfPig;
@@ -26,7 +25,7 @@ public sealed class PdfExportTests : IDisposable
 
         Assert.Contains("PI-2026-00042", text);
         Assert.Contains("Kaveri Engineering Works", text);
-        Assert.Contains(AmountInWords.FormatAmount(request.Invoice.GrandTotal, "INR"), text);
+        Assert.Contains("₹1,038.54", text);
     }
 
     [Fact]

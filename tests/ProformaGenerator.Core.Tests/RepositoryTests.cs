@@ -42,7 +42,10 @@ public sealed class RepositoryTests : IDisposable
     {
         var snapshot = await StartAsync();
         var customer = snapshot.Customers[0];
-        var invoice = NewInvoice(snapshot, "PI-2026-00042") with { Freight = 150m, Status = DocumentStatus.Issued, Notes = "Rush" };
+        var invoice = NewInvoice(snapshot, "PI-2026-00042") with
+        {
+            Company = snapshot.Company with { TermsDocumentPath = "terms.pdf" }, Freight = 150m, Status = DocumentStatus.Issued, Notes = "Rush"
+        };
         await _services.Invoices.SaveAsync(invoice);
         await _services.Customers.SaveAsync(customer with { Name = "Renamed Ltd" });
 
@@ -51,6 +54,7 @@ public sealed class RepositoryTests : IDisposable
         Assert.Equal(invoice with { Items = loaded.Items, Company = loaded.Company }, loaded);
         Assert.Equal(invoice.GrandTotal, loaded.GrandTotal);
         Assert.Equal(customer, loaded.Customer);
+        Assert.Equal("terms.pdf", loaded.Company.TermsDocumentPath);
 
         await _services.Invoices.DeleteAsync(invoice.InvoiceNumber);
         Assert.DoesNotContain((await _services.Workspace.LoadSnapshotAsync()).Invoices, item => item.InvoiceNumber == invoice.InvoiceNumber);

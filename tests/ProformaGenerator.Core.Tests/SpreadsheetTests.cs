@@ -52,7 +52,9 @@ public sealed class SpreadsheetTests : IDisposable
         Assert.Equal([ImportRowStatus.Update, ImportRowStatus.Error, ImportRowStatus.Error], preview.Rows.Select(row => row.Status));
         var product = (Product)preview.Rows[0].Entity!;
         Assert.Equal((1250.5m, 9m, 9m, 18m), (product.Rate, product.CgstPercent, product.SgstPercent, product.IgstPercent));
-        Assert.Single(ProductSpreadsheet.Preview(Path.Combine(_folder, "products.txt"), []).FileErrors);
+        var textPath = Path.Combine(_folder, "products.txt");
+        File.WriteAllText(textPath, "ItemCode,Name\n");
+        Assert.Equal("Choose an .xlsx, .xlsm or .csv file.", Assert.Single(ProductSpreadsheet.Preview(textPath, []).FileErrors));
     }
 
     [Fact]

@@ -52,6 +52,11 @@ public partial class MainWindow : Window
 
     private void OnPreviewKeyDown(object sender, KeyEventArgs e)
     {
+        if ((e.Key == Key.Enter || Keyboard.Modifiers == ModifierKeys.Control) && Keyboard.FocusedElement is System.Windows.Controls.TextBox textBox)
+        {
+            textBox.GetBindingExpression(System.Windows.Controls.TextBox.TextProperty)?.UpdateSource();
+        }
+
         if (DataContext is not MainViewModel vm)
         {
             return;

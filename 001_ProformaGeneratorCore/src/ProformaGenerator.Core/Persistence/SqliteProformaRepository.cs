@@ -33,7 +33,7 @@ public sealed class SqliteProformaRepository : IProformaRepository
         CREATE TABLE IF NOT EXISTS invoices (invoice_number TEXT PRIMARY KEY, invoice_date TEXT NOT NULL,
             company_id INTEGER NOT NULL, customer_id TEXT NOT NULL, freight TEXT NOT NULL, insurance TEXT NOT NULL,
             other_charges TEXT NOT NULL, currency_code TEXT NOT NULL, status TEXT NOT NULL, notes TEXT,
-            terms_and_conditions TEXT);
+            terms_and_conditions TEXT, {string.Join(", ", SnapshotColumnDefinitions)});
         CREATE TABLE IF NOT EXISTS invoice_items (invoice_number TEXT NOT NULL, {ItemColumns},
             PRIMARY KEY (invoice_number, line_no));
         CREATE TABLE IF NOT EXISTS document_templates (id TEXT PRIMARY KEY, name TEXT NOT NULL, description TEXT,
@@ -41,9 +41,6 @@ public sealed class SqliteProformaRepository : IProformaRepository
             notes TEXT, terms_and_conditions TEXT, created_at TEXT, updated_at TEXT);
         CREATE TABLE IF NOT EXISTS document_template_items (template_id TEXT NOT NULL, {ItemColumns},
             PRIMARY KEY (template_id, line_no));
-        CREATE TABLE IF NOT EXISTS numbering_profiles (document_type TEXT PRIMARY KEY, id TEXT NOT NULL,
-            name TEXT NOT NULL, prefix TEXT NOT NULL, pattern TEXT NOT NULL, start_sequence INTEGER NOT NULL,
-            padding INTEGER NOT NULL, reset_policy TEXT NOT NULL, financial_year_start_month INTEGER NOT NULL);
         CREATE TABLE IF NOT EXISTS numbering_counters (document_type TEXT NOT NULL, period_key TEXT NOT NULL,
             next_sequence INTEGER NOT NULL, PRIMARY KEY (document_type, period_key));
         CREATE TABLE IF NOT EXISTS document_events (id TEXT PRIMARY KEY, document_type TEXT NOT NULL,
@@ -71,11 +68,6 @@ public sealed class SqliteProformaRepository : IProformaRepository
         {
             var isNew = Convert.ToInt64(await ScalarAsync(transaction, "SELECT COUNT(*) FROM sqlite_master").ConfigureAwait(false)) == 0;
             await ExecuteAsync(transaction, Schema).ConfigureAwait(false);
-            var columns = await QueryAsync(transaction, "SELECT name FROM pragma_table_info('invoices')", r => r.GetString(0)).ConfigureAwait(false);
-            foreach (var definition in SnapshotColumnDefinitions.Where(d => !columns.Contains(d.Split(' ')[0])))
-            {
-                await ExecuteAsync(transaction, "ALTER TABLE invoices ADD COLUMN " + definition).ConfigureAwait(false);
-            }
 
             if (isNew)
             {
@@ -176,16 +168,7 @@ public sealed class SqliteProformaRepository : IProformaRepository
         RunAsync(transaction => ExecuteAsync(transaction, "DELETE FROM customers WHERE id = $0", customerId), cancellationToken);
 
     public Task<string> GetNextInvoiceNumberAsync(DateOnly invoiceDate, CancellationToken cancellationToken = default) =>
-        RunAsync(async transaction =>
-        {
-            var numbers = await QueryAsync(
-                transaction,
-                "SELECT invoice_number FROM invoices WHERE invoice_number LIKE $0",
-                r => r.GetString(0),
-                InvoiceNumberGenerator.YearPrefix(invoiceDate) + "%").ConfigureAwait(false);
-            var highest = numbers.Select(number => InvoiceNumberGenerator.TryParseSequence(number, out var sequence) ? sequence : 0).DefaultIfEmpty().Max();
-            return InvoiceNumberGenerator.Generate(invoiceDate, highest + 1);
-        }, cancellationToken);
+        AllocateDocumentNumberAsync(DocumentType.Proforma, invoiceDate, cancellationToken);
 
     public Task<string> AllocateDocumentNumberAsync(
         DocumentType documentType,
@@ -193,7 +176,7 @@ public sealed class SqliteProformaRepository : IProformaRepository
         CancellationToken cancellationToken = default) =>
         RunAsync(async transaction =>
         {
-            var profile = await GetNumberingProfileAsync(transaction, documentType).ConfigureAwait(false);
+            var profile = DefaultNumberingProfile(documentType);
             var periodKey = NumberingPeriodResolver.ResolvePeriodKey(profile, documentDate);
             var stored = await ScalarAsync(
                 transaction,
@@ -214,7 +197,7 @@ public sealed class SqliteProformaRepository : IProformaRepository
     public Task<NumberingProfile> GetNumberingProfileAsync(
         DocumentType documentType,
         CancellationToken cancellationToken = default) =>
-        RunAsync(transaction => GetNumberingProfileAsync(transaction, documentType), cancellationToken);
+        Task.FromResult(DefaultNumberingProfile(documentType));
 
     public Task<bool> CustomerHasInvoicesAsync(Guid customerId, CancellationToken cancellationToken = default) =>
         ExistsAsync("SELECT EXISTS(SELECT 1 FROM invoices WHERE customer_id = $0)", customerId, cancellationToken);
@@ -414,29 +397,12 @@ public sealed class SqliteProformaRepository : IProformaRepository
         return rows.ToLookup(row => row.Key, row => row.Item);
     }
 
-    private static async Task<NumberingProfile> GetNumberingProfileAsync(SqliteTransaction transaction, DocumentType documentType)
+    private static NumberingProfile DefaultNumberingProfile(DocumentType documentType) => documentType switch
     {
-        var stored = await QueryAsync(
-            transaction,
-            "SELECT * FROM numbering_profiles WHERE document_type = $0",
-            r => new NumberingProfile(
-                r.GetGuid(1),
-                documentType,
-                r.GetString(2),
-                r.GetString(3),
-                r.GetString(4),
-                r.GetInt32(5),
-                r.GetInt32(6),
-                Enum.Parse<NumberingResetPolicy>(r.GetString(7)),
-                r.GetInt32(8)),
-            documentType).ConfigureAwait(false);
-        return stored.FirstOrDefault() ?? documentType switch
-        {
-            DocumentType.Quotation => NumberingProfile.CreateDefaultQuotation(),
-            DocumentType.TaxInvoice => NumberingProfile.CreateDefaultTaxInvoice(),
-            _ => NumberingProfile.CreateDefaultProforma(),
-        };
-    }
+        DocumentType.Quotation => NumberingProfile.CreateDefaultQuotation(),
+        DocumentType.TaxInvoice => NumberingProfile.CreateDefaultTaxInvoice(),
+        _ => NumberingProfile.CreateDefaultProforma(),
+    };
 
     private static CompanyProfile ReadCompany(SqliteDataReader r) => new(
         r.GetString(1),

@@ -1,4 +1,6 @@
+using Microsoft.Win32;
 using ProformaGenerator.Core.Models;
+using ProformaGenerator.Core.Persistence;
 
 namespace ProformaGenerator.App.ViewModels;
 
@@ -7,6 +9,8 @@ namespace ProformaGenerator.App.ViewModels;
 /// </summary>
 public abstract class CompanyFormViewModel : ViewModelBase
 {
+    protected const string ImageFilter = "Images (*.png;*.jpg;*.jpeg;*.bmp)|*.png;*.jpg;*.jpeg;*.bmp";
+
     private string _companyName = string.Empty;
     private string _addressLine1 = string.Empty;
     private string _addressLine2 = string.Empty;
@@ -124,6 +128,31 @@ public abstract class CompanyFormViewModel : ViewModelBase
             SignaturePath,
             NullIfBlank(TermsAndConditions),
             TermsDocumentPath);
+    }
+
+    protected string? ChooseFile(string title, string filter, string label, Func<string, string> destination)
+    {
+        var openDialog = new OpenFileDialog
+        {
+            Title = title,
+            Filter = filter,
+        };
+        if (openDialog.ShowDialog() != true)
+        {
+            return null;
+        }
+
+        try
+        {
+            var path = ProformaAppDataPaths.CopyManagedFile(openDialog.FileName, destination(openDialog.FileName));
+            StatusMessage = $"{label} added. Save the company profile to keep it.";
+            return path;
+        }
+        catch (Exception exception)
+        {
+            StatusMessage = $"{label} copy failed: {exception.Message}";
+            return null;
+        }
     }
 
     private static string? NullIfBlank(string value) => string.IsNullOrWhiteSpace(value) ? null : value.Trim();

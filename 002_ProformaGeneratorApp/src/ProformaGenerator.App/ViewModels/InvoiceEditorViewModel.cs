@@ -1840,6 +1840,7 @@ private async Task SaveQuickProductAsync()
         await _productService.SaveAsync(product).ConfigureAwait(true);
         await IncorporateNewProductAsync(product).ConfigureAwait(true);
         CloseQuickAdd();
+        IsBusy = false;
         AddProductLine(product);
         StatusMessage = $"Created {product.ItemCode} and added it to this invoice.";
     }

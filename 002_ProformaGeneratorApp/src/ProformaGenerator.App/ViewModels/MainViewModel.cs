@@ -199,10 +199,10 @@ public sealed class MainViewModel : ViewModelBase
         private set => SetProperty(ref _isSplashVisible, value);
     }
 
-    public async Task DismissSplashAsync()
+    public Task DismissSplashAsync()
     {
-        await Task.Delay(600).ConfigureAwait(true);
         IsSplashVisible = false;
+        return Task.CompletedTask;
     }
 
     public Task UpdateLastBackupDateAsync(DateTime value)

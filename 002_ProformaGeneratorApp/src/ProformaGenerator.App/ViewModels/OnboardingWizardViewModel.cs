@@ -1,4 +1,3 @@
-using Microsoft.Win32;
 using ProformaGenerator.Core.Models;
 using ProformaGenerator.Core.Persistence;
 using ProformaGenerator.Core.Services;
@@ -9,7 +8,6 @@ public sealed class OnboardingWizardViewModel : CompanyFormViewModel
 {
     private readonly ICompanyService _companyService;
     private readonly ProformaAppDataPaths _appData;
-    private bool _isSaving;
 
     public OnboardingWizardViewModel(
         ICompanyService companyService,
@@ -19,7 +17,7 @@ public sealed class OnboardingWizardViewModel : CompanyFormViewModel
         _companyService = companyService ?? throw new ArgumentNullException(nameof(companyService));
         _appData = appData ?? throw new ArgumentNullException(nameof(appData));
 
-        BrowseLogoCommand = new RelayCommand(BrowseLogo);
+        BrowseLogoCommand = new RelayCommand(() => LogoPath = ChooseFile("Choose company logo", ImageFilter, "Logo", source => _appData.GetCompanyAssetPath("logo", source)) ?? LogoPath);
         FinishCommand = new AsyncRelayCommand(() => FinishAsync(false));
         FinishAndCreateProformaCommand = new AsyncRelayCommand(() => FinishAsync(true));
 
@@ -42,43 +40,13 @@ public sealed class OnboardingWizardViewModel : CompanyFormViewModel
     public AsyncRelayCommand FinishCommand { get; }
     public AsyncRelayCommand FinishAndCreateProformaCommand { get; }
 
-    private void BrowseLogo()
-    {
-        var openDialog = new OpenFileDialog
-        {
-            Title = "Choose company logo",
-            Filter = "Images (*.png;*.jpg;*.jpeg;*.bmp)|*.png;*.jpg;*.jpeg;*.bmp",
-        };
-        if (openDialog.ShowDialog() != true)
-        {
-            return;
-        }
-
-        try
-        {
-            var destination = _appData.GetCompanyAssetPath("logo", openDialog.FileName);
-            LogoPath = ProformaAppDataPaths.CopyManagedFile(openDialog.FileName, destination);
-            StatusMessage = "Logo added.";
-        }
-        catch (Exception exception)
-        {
-            StatusMessage = $"Logo copy failed: {exception.Message}";
-        }
-    }
-
     private async Task FinishAsync(bool createFirstProforma)
     {
-        if (_isSaving)
-        {
-            return;
-        }
-
         if (!HasRequiredFields())
         {
             return;
         }
 
-        _isSaving = true;
         try
         {
             await _companyService.SaveAsync(BuildCompany()).ConfigureAwait(true);
@@ -89,10 +57,6 @@ public sealed class OnboardingWizardViewModel : CompanyFormViewModel
         catch (Exception exception)
         {
             StatusMessage = $"Save failed: {exception.Message}";
-        }
-        finally
-        {
-            _isSaving = false;
         }
     }
 }

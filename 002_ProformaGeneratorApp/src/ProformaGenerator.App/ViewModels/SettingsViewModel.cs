@@ -8,8 +8,6 @@ namespace ProformaGenerator.App.ViewModels;
 
 public sealed class SettingsViewModel : CompanyFormViewModel
 {
-    private const string ImageFilter = "Images (*.png;*.jpg;*.jpeg;*.bmp)|*.png;*.jpg;*.jpeg;*.bmp";
-
     private readonly ICompanyService _companyService;
     private readonly IWorkspaceService _workspaceService;
     private readonly IBackupService _backupService;
@@ -93,7 +91,7 @@ public sealed class SettingsViewModel : CompanyFormViewModel
 
     public void UpdateLastBackupDate(DateTime value)
     {
-        LastAutomaticBackupText = value.ToString("dd MMM yyyy HH:mm");
+        LastAutomaticBackupText = value.ToLocalTime().ToString("dd MMM yyyy HH:mm");
     }
 
     private async Task SaveCompanyAsync()
@@ -120,31 +118,6 @@ public sealed class SettingsViewModel : CompanyFormViewModel
         finally
         {
             IsBusy = false;
-        }
-    }
-
-    private string? ChooseFile(string title, string filter, string label, Func<string, string> destination)
-    {
-        var openDialog = new OpenFileDialog
-        {
-            Title = title,
-            Filter = filter,
-        };
-        if (openDialog.ShowDialog() != true)
-        {
-            return null;
-        }
-
-        try
-        {
-            var path = ProformaAppDataPaths.CopyManagedFile(openDialog.FileName, destination(openDialog.FileName));
-            StatusMessage = $"{label} added. Save the company profile to keep it.";
-            return path;
-        }
-        catch (Exception exception)
-        {
-            StatusMessage = $"{label} copy failed: {exception.Message}";
-            return null;
         }
     }
 

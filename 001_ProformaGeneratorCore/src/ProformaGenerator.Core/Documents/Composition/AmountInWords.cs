@@ -16,6 +16,8 @@ public static class AmountInWords
     private static readonly string[] Tens =
         ["", "", "Twenty", "Thirty", "Forty", "Fifty", "Sixty", "Seventy", "Eighty", "Ninety"];
 
+    private static readonly CultureInfo IndianCulture = CultureInfo.GetCultureInfo("en-IN");
+
     private static readonly (long Size, string Name)[] IndianScale =
         [(10000000L, "Crore"), (100000L, "Lakh"), (1000L, "Thousand")];
 
@@ -46,21 +48,13 @@ public static class AmountInWords
     public static string FormatAmount(decimal amount, string currencyCode)
     {
         var code = NormalizeCurrency(currencyCode);
-        var text = Math.Abs(amount).ToString("0.00", CultureInfo.InvariantCulture);
+        if (code == "INR")
+        {
+            return amount.ToString("C2", IndianCulture);
+        }
+
         var sign = amount < 0 ? "-" : string.Empty;
-        if (code != "INR")
-        {
-            return $"{code} {sign}{Math.Abs(amount).ToString("N2", CultureInfo.InvariantCulture)}";
-        }
-
-        var whole = text[..^3];
-        var grouped = whole.Length <= 3 ? whole : whole[^3..];
-        for (var end = whole.Length - 3; end > 0; end -= 2)
-        {
-            grouped = whole[Math.Max(0, end - 2)..end] + "," + grouped;
-        }
-
-        return $"₹{sign}{grouped}{text[^3..]}";
+        return $"{code} {sign}{Math.Abs(amount).ToString("N2", CultureInfo.InvariantCulture)}";
     }
 
     private static string NormalizeCurrency(string? currencyCode)
