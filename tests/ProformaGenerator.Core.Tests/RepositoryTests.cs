@@ -54,7 +54,7 @@ public sealed class RepositoryTests : IDisposable
         Assert.Equal(invoice with { Items = loaded.Items, Company = loaded.Company }, loaded);
         Assert.Equal(invoice.GrandTotal, loaded.GrandTotal);
         Assert.Equal(customer, loaded.Customer);
-        Assert.Equal("terms.pdf", loaded.Company.TermsDocumentPath);
+        Assert.Equal(invoice.Company, loaded.Company);
 
         await _services.Invoices.DeleteAsync(invoice.InvoiceNumber);
         Assert.DoesNotContain((await _services.Workspace.LoadSnapshotAsync()).Invoices, item => item.InvoiceNumber == invoice.InvoiceNumber);

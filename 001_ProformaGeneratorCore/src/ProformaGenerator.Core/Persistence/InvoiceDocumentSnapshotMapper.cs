@@ -14,7 +14,7 @@ snap_company_name,
 snap_co_line1, snap_co_line2, snap_co_city, snap_co_state, snap_co_postal, snap_co_country,
 snap_company_gst, snap_company_pan, snap_company_phone, snap_company_email, snap_company_website,
 snap_bank_name, snap_account_name, snap_account_number, snap_ifsc,
-snap_logo_path, snap_qr_path, snap_signature_path, snap_terms_document_path";
+snap_logo_path, snap_qr_path, snap_signature_path, snap_terms_document_path, snap_company_terms";
 
     public const string InsertValuesSql = @"$invoice_number, $invoice_date, 1, $customer_id, $freight,
 $insurance, $other_charges, $currency_code, $status, $notes, $terms_and_conditions,
@@ -25,7 +25,7 @@ $snap_company_name,
 $snap_co_line1, $snap_co_line2, $snap_co_city, $snap_co_state, $snap_co_postal, $snap_co_country,
 $snap_company_gst, $snap_company_pan, $snap_company_phone, $snap_company_email, $snap_company_website,
 $snap_bank_name, $snap_account_name, $snap_account_number, $snap_ifsc,
-$snap_logo_path, $snap_qr_path, $snap_signature_path, $snap_terms_document_path";
+$snap_logo_path, $snap_qr_path, $snap_signature_path, $snap_terms_document_path, $snap_company_terms";
 
     public const string ConflictUpdateSql = @"invoice_date = excluded.invoice_date,
 company_id = excluded.company_id,
@@ -74,7 +74,8 @@ snap_ifsc = excluded.snap_ifsc,
 snap_logo_path = excluded.snap_logo_path,
 snap_qr_path = excluded.snap_qr_path,
 snap_signature_path = excluded.snap_signature_path,
-snap_terms_document_path = excluded.snap_terms_document_path";
+snap_terms_document_path = excluded.snap_terms_document_path,
+snap_company_terms = excluded.snap_company_terms";
 
     public const string SelectHeaderSql = @"invoice_number,
 invoice_date,
@@ -93,7 +94,7 @@ snap_company_name,
 snap_co_line1, snap_co_line2, snap_co_city, snap_co_state, snap_co_postal, snap_co_country,
 snap_company_gst, snap_company_pan, snap_company_phone, snap_company_email, snap_company_website,
 snap_bank_name, snap_account_name, snap_account_number, snap_ifsc,
-snap_logo_path, snap_qr_path, snap_signature_path, snap_terms_document_path";
+snap_logo_path, snap_qr_path, snap_signature_path, snap_terms_document_path, snap_company_terms";
 
     public static readonly string[] SnapshotColumnDefinitions =
     [
@@ -134,7 +135,8 @@ snap_logo_path, snap_qr_path, snap_signature_path, snap_terms_document_path";
         "snap_logo_path TEXT",
         "snap_qr_path TEXT",
         "snap_signature_path TEXT",
-        "snap_terms_document_path TEXT"
+        "snap_terms_document_path TEXT",
+        "snap_company_terms TEXT"
     ];
 
     public static void BindHeader(SqliteCommand command, ProformaInvoice invoice)
@@ -194,6 +196,7 @@ snap_logo_path, snap_qr_path, snap_signature_path, snap_terms_document_path";
         AddNullableText(command, "$snap_qr_path", branding.QrCodePath);
         AddNullableText(command, "$snap_signature_path", branding.SignaturePath);
         AddNullableText(command, "$snap_terms_document_path", company.TermsDocumentPath);
+        AddNullableText(command, "$snap_company_terms", company.TermsAndConditions);
     }
 
     public static (CompanyProfile Company, Customer Customer) ReadParties(SqliteDataReader reader, Guid customerId)
@@ -222,7 +225,8 @@ snap_logo_path, snap_qr_path, snap_signature_path, snap_terms_document_path";
             ReadNullableString(reader, 41),
             ReadNullableString(reader, 42),
             ReadNullableString(reader, 43),
-            TermsDocumentPath: ReadNullableString(reader, 47));
+            ReadNullableString(reader, 48),
+            ReadNullableString(reader, 47));
 
         return (company.ToCompanyProfile(), customer.ToCustomer());
     }
