@@ -890,6 +890,7 @@ public sealed class InvoiceEditorViewModel : ViewModelBase
     private ProformaPrintRequest BuildPrintRequest()
     {
         var invoice = BuildInvoice();
+        invoice = invoice with { Company = invoice.Company with { TermsDocumentPath = _company.TermsDocumentPath } };
         var printOptions = new ProformaPrintOptions(
             SelectedTemplate.Kind,
             ValidUntil.HasValue ? DateOnly.FromDateTime(ValidUntil.Value) : null,
