@@ -41,6 +41,22 @@ public class CoreRulesTests
         var inclusive = Invoice("Karnataka", mode: TaxPricingMode.Inclusive).TaxSummary;
         Assert.Equal(1694.92m + 446.43m, inclusive.ItemsTaxableAmount);
         Assert.Equal(305.09m + 53.57m, inclusive.ItemsIgstAmount);
+
+        var freight = (Invoice("Maharashtra") with { TaxableFreight = true }).TaxSummary;
+        Assert.Equal((210m + 9m, 2500m + 438m + 100m), (freight.ItemsCgstAmount, freight.GrandTotal));
+
+        var cessAndOutOfScope = (Invoice("Maharashtra", mode: TaxPricingMode.Inclusive) with
+        {
+            Items =
+            [
+                new InvoiceLineItem("C1", "Cola", 1m, "Nos", 1300m, GstPercent: 18m, CessPercent: 12m),
+                new InvoiceLineItem("S1", "Abroad", 1m, "Job", 500m, GstPercent: 18m, TaxTreatment: TaxTreatment.OutOfScope)
+            ]
+        }).TaxSummary;
+        Assert.Equal((1500m, 300m, 1900m), (cessAndOutOfScope.ItemsTaxableAmount, cessAndOutOfScope.ItemsTaxAmount, cessAndOutOfScope.GrandTotal));
+
+        var zeroRated = new InvoiceLineItem("Z1", "Kit", 2m, "Nos", 100m, GstPercent: 18m, TaxTreatment: TaxTreatment.ZeroRated);
+        Assert.Equal((200m, 260m), (zeroRated.LineTotal, (zeroRated with { TaxTreatment = TaxTreatment.Taxable, CessPercent = 12m }).LineTotal));
     }
 
     [Fact]
@@ -53,6 +69,10 @@ public class CoreRulesTests
         Assert.Equal((2000m, 9m, 180m, 9m, 180m, 0m), (rows[0].TaxableValue, rows[0].CgstRate, rows[0].CgstAmount, rows[0].SgstRate, rows[0].SgstAmount, rows[0].IgstRate));
         Assert.Equal((500m, 6m, 30m), (rows[1].TaxableValue, rows[1].CgstRate, rows[1].CgstAmount));
         Assert.Equal(12m, GstBreakupCalculator.Build(request with { Invoice = Invoice("Goa") })[1].IgstRate);
+
+        var noHsn = request.Invoice with { Items = [request.Invoice.Items[0] with { HsnCode = null }] };
+        var catalogue = new Dictionary<string, Product> { ["P1"] = new("P1", "Sensor", "Sensor", "9032", "Nos", 1000m, 9m, 9m, 18m) };
+        Assert.Equal("9032", GstBreakupCalculator.Build(new ProformaPrintRequest(noHsn, catalogue, new ProformaPrintOptions()))[0].HsnCode);
     }
 
     [Fact]

@@ -1,3 +1,4 @@
+using ProformaGenerator.Core.Documents.Composition;
 using ProformaGenerator.Core.Models;
 using System.Linq;
 
@@ -29,7 +30,7 @@ public static class GstBreakupCalculator
             .ToArray();
 
         var buckets = lineTax
-            .GroupBy(pair => $"{ResolveHsnCode(pair.Item)}|{pair.Tax.Treatment}", StringComparer.OrdinalIgnoreCase)
+            .GroupBy(pair => $"{ResolveHsnCode(pair.Item, request)}|{pair.Tax.Treatment}", StringComparer.OrdinalIgnoreCase)
             .OrderBy(group => group.Key, StringComparer.OrdinalIgnoreCase);
 
         var rows = new List<GstBreakupRow>();
@@ -66,7 +67,7 @@ public static class GstBreakupCalculator
             }
 
             rows.Add(new GstBreakupRow(
-                ResolveHsnCode(first.Item),
+                ResolveHsnCode(first.Item, request),
                 taxableTotal,
                 displayCgst,
                 cgst,
@@ -83,6 +84,6 @@ public static class GstBreakupCalculator
         return rows;
     }
 
-    private static string ResolveHsnCode(InvoiceLineItem item) =>
-        string.IsNullOrWhiteSpace(item.HsnCode) ? "—" : item.HsnCode.Trim();
+    private static string ResolveHsnCode(InvoiceLineItem item, ProformaPrintRequest request) =>
+        InvoiceDocumentModel.ResolveHsn(item, request).Trim();
 }

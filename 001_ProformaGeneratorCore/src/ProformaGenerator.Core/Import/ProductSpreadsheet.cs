@@ -70,7 +70,7 @@ public static class ProductSpreadsheet
                     continue;
                 }
 
-                if (!seen.Add(itemCode))
+                if (!seen.Add(itemCode.Trim()))
                 {
                     batch.Add(new ImportPreviewRow(
                         row, itemCode, name, ImportRowStatus.Error, "Duplicate ItemCode in this file."));

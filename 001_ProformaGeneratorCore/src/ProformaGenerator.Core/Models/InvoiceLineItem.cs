@@ -30,9 +30,9 @@ public sealed record InvoiceLineItem(
             2))
         .TaxableAmount;
 
-    public decimal TaxAmount => TaxTreatment is TaxTreatment.Exempt or TaxTreatment.OutOfScope
+    public decimal TaxAmount => TaxTreatment is TaxTreatment.Exempt or TaxTreatment.ZeroRated or TaxTreatment.OutOfScope
         ? decimal.Zero
-        : decimal.Round(TaxableAmount * GstPercent / 100m, 2, MidpointRounding.AwayFromZero);
+        : decimal.Round(TaxableAmount * (GstPercent + CessPercent) / 100m, 2, MidpointRounding.AwayFromZero);
 
     public decimal LineTotal => TaxableAmount + TaxAmount;
 

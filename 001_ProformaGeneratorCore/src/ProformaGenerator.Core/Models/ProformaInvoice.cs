@@ -131,7 +131,7 @@ public static class TaxComputation
         var treatment = context.CustomerTaxExempt ? TaxTreatment.Exempt : line.TaxTreatment;
         var snapshot = line.GetRateSnapshot();
 
-        if (treatment is TaxTreatment.Exempt or TaxTreatment.ZeroRated || context.Jurisdiction == TaxJurisdictionKind.Export)
+        if (treatment is TaxTreatment.Exempt or TaxTreatment.ZeroRated or TaxTreatment.OutOfScope || context.Jurisdiction == TaxJurisdictionKind.Export)
         {
             var taxableAmount = Round(Math.Max(0m, grossAmount - discountAmount), context.RoundingDecimals);
             return new LineTaxResult(
@@ -155,8 +155,8 @@ public static class TaxComputation
                 taxableAmount);
         }
 
-        var taxableBaseInclusive = context.PricingMode == TaxPricingMode.Inclusive && snapshot.HeadlinePercent > 0m
-            ? Round(Math.Max(0m, grossAmount - discountAmount) * 100m / (100m + snapshot.HeadlinePercent), context.RoundingDecimals)
+        var taxableBaseInclusive = context.PricingMode == TaxPricingMode.Inclusive && snapshot.HeadlinePercent + snapshot.CessPercent > 0m
+            ? Round(Math.Max(0m, grossAmount - discountAmount) * 100m / (100m + snapshot.HeadlinePercent + snapshot.CessPercent), context.RoundingDecimals)
             : Round(Math.Max(0m, grossAmount - discountAmount), context.RoundingDecimals);
 
         var cgst = 0m;
@@ -213,6 +213,16 @@ public static class TaxComputation
             .ToArray();
 
         var itemsTaxableAmount = lines.Sum(line => line.TaxableAmount);
+
+        // Taxable freight and insurance follow the rate of the principal (highest-rate) line, charged on top.
+        var taxableCharges = (invoice.TaxableFreight ? invoice.Freight : 0m) + (invoice.TaxableInsurance ? invoice.Insurance : 0m);
+        var principal = invoice.Items.MaxBy(item => item.GstPercent);
+        if (principal is not null && taxableCharges > 0m)
+        {
+            var chargeLine = principal with { Quantity = 1m, Rate = taxableCharges, DiscountAmount = 0m };
+            lines = [.. lines, ComputeLineTax(chargeLine, context with { PricingMode = TaxPricingMode.Exclusive })];
+        }
+
         var cgst = lines.Sum(line => line.CgstAmount);
         var sgst = lines.Sum(line => line.SgstAmount);
         var igst = lines.Sum(line => line.IgstAmount);

@@ -323,7 +323,7 @@ public sealed class CustomerManagementViewModel : ViewModelBase
             LoadSnapshot(snapshot, customer.Id);
             SelectedCustomer = Customers.FirstOrDefault(existing => existing.Id == customer.Id);
             StatusMessage = $"Saved {customer.Name}.";
-            await _refreshWorkspace?.Invoke(snapshot)!;
+            await (_refreshWorkspace?.Invoke(snapshot) ?? Task.CompletedTask).ConfigureAwait(true);
         }
         catch (Exception exception)
         {
@@ -342,7 +342,7 @@ public sealed class CustomerManagementViewModel : ViewModelBase
             _allCustomers.ToArray(),
             _workspaceService,
             _customerService,
-            _refreshWorkspace);
+            _refreshWorkspace ?? (_ => Task.CompletedTask));
         if (imported == true)
         {
             StatusMessage = "Customer Excel import completed.";
@@ -405,7 +405,7 @@ public sealed class CustomerManagementViewModel : ViewModelBase
             LoadBlankCustomer();
             LoadSnapshot(snapshot, null, false);
             StatusMessage = $"Deleted {selectedCustomerName}.";
-            await _refreshWorkspace?.Invoke(snapshot)!;
+            await (_refreshWorkspace?.Invoke(snapshot) ?? Task.CompletedTask).ConfigureAwait(true);
         }
         catch (Exception exception)
         {
@@ -490,6 +490,11 @@ public sealed class CustomerManagementViewModel : ViewModelBase
         try
         {
             var hasInvoices = await _customerService.HasInvoicesAsync(customerId).ConfigureAwait(true);
+            if (customerId != _customerId)
+            {
+                return;
+            }
+
             _selectedCustomerHasInvoices = hasInvoices;
             DeleteCommand.RaiseCanExecuteChanged();
             RaisePropertyChanged(nameof(DeleteBlockedReason));
@@ -535,7 +540,11 @@ public sealed class CustomerManagementViewModel : ViewModelBase
 
         if (!ReferenceEquals(SelectedCustomer, selection))
         {
-            _selectedCustomer = null;
+            if (selection is not null)
+            {
+                _selectedCustomer = null;
+            }
+
             SelectedCustomer = selection;
         }
         else if (selection is null)

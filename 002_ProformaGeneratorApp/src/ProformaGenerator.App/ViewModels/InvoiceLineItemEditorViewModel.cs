@@ -179,7 +179,7 @@ public sealed class InvoiceLineItemEditorViewModel : ViewModelBase
         {
             if (SetProperty(ref _gstPercent, value))
             {
-                if (_igstPercent == 0m && _cgstPercent == 0m && _sgstPercent == 0m)
+                if (_cgstPercent + _sgstPercent != value || _igstPercent != value)
                 {
                     CgstPercent = value / 2;
                     SgstPercent = value / 2;
