@@ -51,7 +51,7 @@ public sealed class CustomerManagementViewModel : ViewModelBase
     {
         _customerService = customerService ?? throw new ArgumentNullException(nameof(customerService));
         _workspaceService = workspaceService ?? throw new ArgumentNullException(nameof(workspaceService));
-        _refreshWorkspace = refreshWorkspace;
+        _refreshWorkspace = refreshWorkspace ?? (_ => Task.CompletedTask);
 
         Customers = [];
         NewCommand = new RelayCommand(CreateNewCustomer, () => !IsBusy);
@@ -323,7 +323,7 @@ public sealed class CustomerManagementViewModel : ViewModelBase
             LoadSnapshot(snapshot, customer.Id);
             SelectedCustomer = Customers.FirstOrDefault(existing => existing.Id == customer.Id);
             StatusMessage = $"Saved {customer.Name}.";
-            await (_refreshWorkspace?.Invoke(snapshot) ?? Task.CompletedTask).ConfigureAwait(true);
+            await _refreshWorkspace?.Invoke(snapshot)!;
         }
         catch (Exception exception)
         {
@@ -342,7 +342,7 @@ public sealed class CustomerManagementViewModel : ViewModelBase
             _allCustomers.ToArray(),
             _workspaceService,
             _customerService,
-            _refreshWorkspace ?? (_ => Task.CompletedTask));
+            _refreshWorkspace);
         if (imported == true)
         {
             StatusMessage = "Customer Excel import completed.";
@@ -405,7 +405,7 @@ public sealed class CustomerManagementViewModel : ViewModelBase
             LoadBlankCustomer();
             LoadSnapshot(snapshot, null, false);
             StatusMessage = $"Deleted {selectedCustomerName}.";
-            await (_refreshWorkspace?.Invoke(snapshot) ?? Task.CompletedTask).ConfigureAwait(true);
+            await _refreshWorkspace?.Invoke(snapshot)!;
         }
         catch (Exception exception)
         {
