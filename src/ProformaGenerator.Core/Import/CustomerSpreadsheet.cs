@@ -62,7 +62,7 @@ public static class CustomerSpreadsheet
                 var state = SpreadsheetIO.Get(cells, map, "state");
                 var postalCode = SpreadsheetIO.Get(cells, map, "postalcode");
                 var gst = SpreadsheetIO.NullIfEmpty(SpreadsheetIO.Get(cells, map, "gstnumber"));
-                var key = city + ", " + state;
+                var location = city + ", " + state;
 
                 if (string.IsNullOrWhiteSpace(name)
                     || string.IsNullOrWhiteSpace(line1)
@@ -73,7 +73,7 @@ public static class CustomerSpreadsheet
                     batch.Add(new ImportPreviewRow(
                         row,
                         string.IsNullOrWhiteSpace(name) ? $"(row {row})" : name,
-                        key,
+                        location,
                         ImportRowStatus.Error,
                         "Name, Line1, City, State, and PostalCode are required."));
                     continue;
@@ -83,7 +83,7 @@ public static class CustomerSpreadsheet
                 if (!seen.Add(dedupeKey))
                 {
                     batch.Add(new ImportPreviewRow(
-                        row, name, key, ImportRowStatus.Error, "Duplicate customer in this file."));
+                        row, name, location, ImportRowStatus.Error, "Duplicate customer in this file."));
                     continue;
                 }
 

@@ -35,7 +35,7 @@ public static class SpreadsheetIO
         foreach (var row in sheet.Rows(1, used.LastRow().RowNumber()))
         {
             rows.Add(Enumerable.Range(1, lastColumn)
-                .Select(column => (string?)CellText(row.Cell(column).Value))
+                .Select(column => CellText(row.Cell(column).Value))
                 .ToList());
         }
 

@@ -522,7 +522,7 @@ public static class InvoiceDocumentComposer
         });
     }
 
-    public static void ComposeFooter(ColumnDescriptor column, InvoiceDocumentModel r, TemplateTheme theme)
+    public static void ComposeFooter(ColumnDescriptor column, InvoiceDocumentModel model, TemplateTheme theme)
     {
         ComposeThankYouBanner(column, theme);
     }
@@ -743,7 +743,7 @@ public static class InvoiceDocumentComposer
 
     private static void ComposeProductPhoto(IContainer container, string? photoPath)
     {
-        container.AlignCenter().AlignMiddle().Width(30).Height(30).Element(box =>
+        container.AlignCenter().AlignMiddle().Width(ProformaDocumentHelpers.ProductPhotoBoxWidth).Height(ProformaDocumentHelpers.ProductPhotoBoxHeight).Element(box =>
         {
             if (!string.IsNullOrWhiteSpace(photoPath))
             {
@@ -759,7 +759,7 @@ public static class InvoiceDocumentComposer
             columns.ConstantColumn(20f);
             if (showPhotos)
             {
-                columns.ConstantColumn(34f);
+                columns.ConstantColumn(ProformaDocumentHelpers.ProductPhotoColumnWidth);
             }
             columns.ConstantColumn(52f);
             columns.RelativeColumn(3.4f);
