@@ -1,7 +1,7 @@
 namespace ProformaGenerator.Core.Models;
 
 /// <summary>
-/// Frozen tax and total figures for a <see cref="SalesInvoice"/> (snapshot semantics).
+/// Frozen tax and total figures for a <see cref="ProformaInvoice"/> (snapshot semantics).
 /// </summary>
 public sealed record InvoiceTaxSummary(
     decimal ItemsTaxableAmount,

@@ -155,7 +155,7 @@ public static class TaxComputation
                 taxableAmount);
         }
 
-        var taxableBaseInclusive = context.PricingMode == TaxPricingMode.Inclusive && snapshot.HeadlinePercent + snapshot.CessPercent > 0m
+        var taxableBase = context.PricingMode == TaxPricingMode.Inclusive && snapshot.HeadlinePercent + snapshot.CessPercent > 0m
             ? Round(Math.Max(0m, grossAmount - discountAmount) * 100m / (100m + snapshot.HeadlinePercent + snapshot.CessPercent), context.RoundingDecimals)
             : Round(Math.Max(0m, grossAmount - discountAmount), context.RoundingDecimals);
 
@@ -173,26 +173,26 @@ public static class TaxComputation
                     ? snapshot.SgstPercent
                     : snapshot.HeadlinePercent / 2m;
 
-                cgst = Round(taxableBaseInclusive * cgstPercent / 100m, context.RoundingDecimals);
-                sgst = Round(taxableBaseInclusive * sgstPercent / 100m, context.RoundingDecimals);
+                cgst = Round(taxableBase * cgstPercent / 100m, context.RoundingDecimals);
+                sgst = Round(taxableBase * sgstPercent / 100m, context.RoundingDecimals);
                 break;
 
             case TaxJurisdictionKind.InterState:
                 var igstPercent = snapshot.IgstPercent > 0m ? snapshot.IgstPercent : snapshot.HeadlinePercent;
-                igst = Round(taxableBaseInclusive * igstPercent / 100m, context.RoundingDecimals);
+                igst = Round(taxableBase * igstPercent / 100m, context.RoundingDecimals);
                 break;
         }
 
-        var cess = Round(taxableBaseInclusive * snapshot.CessPercent / 100m, context.RoundingDecimals);
+        var cess = Round(taxableBase * snapshot.CessPercent / 100m, context.RoundingDecimals);
         var taxAmount = cgst + sgst + igst + cess;
         var totalAmount = context.PricingMode == TaxPricingMode.Inclusive
             ? Round(Math.Max(0m, grossAmount - discountAmount), context.RoundingDecimals)
-            : Round(taxableBaseInclusive + taxAmount, context.RoundingDecimals);
+            : Round(taxableBase + taxAmount, context.RoundingDecimals);
 
         return new LineTaxResult(
             grossAmount,
             discountAmount,
-            taxableBaseInclusive,
+            taxableBase,
             treatment,
             snapshot,
             cgst,

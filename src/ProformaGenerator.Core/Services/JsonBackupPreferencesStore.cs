@@ -49,7 +49,7 @@ public sealed class JsonBackupPreferencesStore : IBackupPreferencesStore
             return new BackupPreferences(
                 dto.FolderPath ?? BackupPreferences.DefaultFolderPath,
                 schedule,
-                dto.KeepLast <= 0 ? 10 : dto.KeepLast,
+                dto.KeepLast <= 0 ? BackupPreferences.DefaultKeepLast : dto.KeepLast,
                 dto.LastAutomaticBackupUtc).Normalize();
         }
         catch (JsonException)

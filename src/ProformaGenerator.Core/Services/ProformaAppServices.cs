@@ -73,7 +73,6 @@ public sealed class ProformaAppServices
     {
         var repository = new SqliteProformaRepository(databasePath, appData);
         repository.AppData.EnsureCreated();
-        var compliance = new ProformaPdfExporter();
         var backupPreferencesStore = JsonBackupPreferencesStore.ForAppDataRoot(repository.AppData.Root);
         var lifecycle = new DocumentLifecycleService(repository);
         return new ProformaAppServices(
@@ -85,7 +84,7 @@ public sealed class ProformaAppServices
             new ProductService(repository),
             new NumberingService(repository),
             new TaxService(),
-            new DocumentService(compliance),
+            new DocumentService(new ProformaPdfExporter()),
             new BackupService(repository.DatabasePath, backupPreferencesStore),
             new DocumentTemplateService(repository),
             lifecycle);
