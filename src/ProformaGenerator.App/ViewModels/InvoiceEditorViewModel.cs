@@ -647,10 +647,9 @@ public sealed class InvoiceEditorViewModel : ViewModelBase
         _syncingCustomerSelection = true;
         try
         {
-            var reselectedCustomer = selectedCustomerId is null
+            _selectedCustomer = selectedCustomerId is null
                 ? null
                 : Customers.FirstOrDefault(customer => customer.Id == selectedCustomerId.Value);
-            _selectedCustomer = reselectedCustomer;
             RaisePropertyChanged(nameof(SelectedCustomer));
         }
         finally
@@ -2004,9 +2003,7 @@ private void RebuildLineItemCatalogs()
         try
         {
             var invoiceDate = DateOnly.FromDateTime(DateTime.Today);
-            var invoiceNumber = await _numberingService.GetNextInvoiceNumberAsync(invoiceDate).ConfigureAwait(true);
-
-            InvoiceNumber = invoiceNumber;
+            InvoiceNumber = await _numberingService.GetNextInvoiceNumberAsync(invoiceDate).ConfigureAwait(true);
             InvoiceDate = DateTime.Today;
             SelectedStatus = DocumentStatus.Draft;
             SelectedCurrencyCode = template.CurrencyCode;
