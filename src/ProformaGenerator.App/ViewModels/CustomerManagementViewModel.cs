@@ -16,7 +16,7 @@ public sealed class CustomerManagementViewModel : ViewModelBase
 {
     private readonly ICustomerService _customerService;
     private readonly IWorkspaceService _workspaceService;
-    private readonly Func<DashboardSnapshot, Task>? _refreshWorkspace;
+    private readonly Func<DashboardSnapshot, Task> _refreshWorkspace;
     private readonly List<Customer> _allCustomers = [];
     private Guid _customerId;
     private Customer? _selectedCustomer;
@@ -323,7 +323,7 @@ public sealed class CustomerManagementViewModel : ViewModelBase
             LoadSnapshot(snapshot, customer.Id);
             SelectedCustomer = Customers.FirstOrDefault(existing => existing.Id == customer.Id);
             StatusMessage = $"Saved {customer.Name}.";
-            await _refreshWorkspace?.Invoke(snapshot)!;
+            await _refreshWorkspace(snapshot).ConfigureAwait(true);
         }
         catch (Exception exception)
         {
@@ -390,8 +390,7 @@ public sealed class CustomerManagementViewModel : ViewModelBase
         {
             var selectedCustomerId = SelectedCustomer.Id;
             var selectedCustomerName = SelectedCustomer.Name;
-            var hasInvoices = await _customerService.HasInvoicesAsync(selectedCustomerId).ConfigureAwait(true);
-            if (hasInvoices)
+            if (await _customerService.HasInvoicesAsync(selectedCustomerId).ConfigureAwait(true))
             {
                 _selectedCustomerHasInvoices = true;
                 DeleteCommand.RaiseCanExecuteChanged();
@@ -405,7 +404,7 @@ public sealed class CustomerManagementViewModel : ViewModelBase
             LoadBlankCustomer();
             LoadSnapshot(snapshot, null, false);
             StatusMessage = $"Deleted {selectedCustomerName}.";
-            await _refreshWorkspace?.Invoke(snapshot)!;
+            await _refreshWorkspace(snapshot).ConfigureAwait(true);
         }
         catch (Exception exception)
         {

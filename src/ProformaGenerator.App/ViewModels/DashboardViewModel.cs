@@ -65,7 +65,7 @@ public sealed class DashboardViewModel : ViewModelBase
             .Select(template => new DocumentTemplateRowViewModel(
                 template.Id,
                 template.Name,
-                string.IsNullOrWhiteSpace(template.Description) ? $"{template.LineCount} line{(template.LineCount == 1 ? string.Empty : "s")}" : template.Description!,
+                string.IsNullOrWhiteSpace(template.Description) ? $"{template.LineCount} line{(template.LineCount == 1 ? string.Empty : "s")}" : template.Description,
                 $"{template.LineCount} item{(template.LineCount == 1 ? string.Empty : "s")}",
                 FormatAmount(template.CurrencyCode, template.EstimatedTotal)))
             .ToArray();
