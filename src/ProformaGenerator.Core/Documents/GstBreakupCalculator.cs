@@ -1,4 +1,3 @@
-using ProformaGenerator.Core.Documents.Composition;
 using ProformaGenerator.Core.Models;
 using System.Linq;
 
@@ -85,5 +84,5 @@ public static class GstBreakupCalculator
     }
 
     private static string ResolveHsnCode(InvoiceLineItem item, ProformaPrintRequest request) =>
-        InvoiceDocumentModel.ResolveHsn(item, request).Trim();
+        ProformaDocumentHelpers.ResolveHsnCode(request, item).Trim();
 }

@@ -152,7 +152,7 @@ public sealed record InvoiceDocumentModel(
         return invoice.Company.TermsAndConditions?.Trim() ?? string.Empty;
     }
 
-    internal static string ResolveHsn(InvoiceLineItem item, ProformaPrintRequest request)
+    private static string ResolveHsn(InvoiceLineItem item, ProformaPrintRequest request)
     {
         if (!string.IsNullOrWhiteSpace(item.HsnCode))
             return item.HsnCode.Trim();
